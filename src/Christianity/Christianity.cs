@@ -49,6 +49,8 @@ namespace Christianity
         public static ConfigEntry<float> RepairThresholdConfig;
         public static ConfigEntry<int> RepairDistanceConfig;
         public static ConfigEntry<int> BellSearchRadiusConfig;
+        public static ConfigEntry<float> BellMinRadiusConfig;
+        public static ConfigEntry<float> BellMaxRadiusConfig;
         public static ConfigEntry<int> WaysideCrossSearchRadiusConfig;
         public static ConfigEntry<int> ShepherdSearchRadiusConfig;
         public static ConfigEntry<float> ShepherdFollowDistanceConfig;
@@ -96,7 +98,7 @@ namespace Christianity
     
         void OnDestroy()
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(PluginGUID);
         }
 
         private void LoadAudioResources()
@@ -175,6 +177,8 @@ namespace Christianity
             RepairThresholdConfig = Config.Bind("Client config", "RepairThreshold", 0.75f, new ConfigDescription("Health percentage a structure needs repair (0-1)"));
 
             BellSearchRadiusConfig = Config.Bind("Client config", "BellSearchRadius", 50, new ConfigDescription("Radius monks are looking for bells in case of nearby enemies"));
+            BellMinRadiusConfig = Config.Bind("Client config", "BellMinRadius", 10f, new ConfigDescription("Distance within which the bell sounds at full volume"));
+            BellMaxRadiusConfig = Config.Bind("Client config", "BellMaxRadius", 200f, new ConfigDescription("Distance up to which the bell can be heard"));
             WaysideCrossSearchRadiusConfig = Config.Bind("Client config", "WaysideCrossSearchRadius", 100, new ConfigDescription("Radius monks are looking for wayside crosses"));
 
             BlessingCostsConfig = Config.Bind("Server config", "BlessingCosts", 250, new ConfigDescription("Amount of gold to pay for blessing", null, new ConfigurationManagerAttributes { IsAdminOnly = true}));

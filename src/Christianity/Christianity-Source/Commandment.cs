@@ -156,8 +156,8 @@ namespace Christianity
           var sfx_offering = Jotunn.Managers.PrefabManager.Instance.GetPrefab("sfx_offering");
           ZNetScene.instance.SpawnObject(jesus_vfx_position, transform.rotation, vfx_offering);
           ZNetScene.instance.SpawnObject(jesus_vfx_position, transform.rotation, sfx_offering);
-          Player.m_localPlayer.m_seman.RemoveStatusEffect(BlessedEffect.StatusEffect, true);
-          SEBlessedFall blessingEffect = (SEBlessedFall)BlessedEffectFall.StatusEffect;
+          Player.m_localPlayer.m_seman.RemoveStatusEffect(Christianity.BlessedEffect.StatusEffect, true);
+          SEBlessedFall blessingEffect = (SEBlessedFall)Christianity.BlessedEffectFall.StatusEffect;
           blessingEffect.m_startMessage = "$blessing_start_hudmsg_1";
           blessingEffect.m_stopMessage = "$blessing_end_hudmsg_1";
           Player.m_localPlayer.m_seman.AddStatusEffect(blessingEffect, true);
@@ -325,6 +325,7 @@ namespace Christianity
     private static void Prefix()
     {
       ZRoutedRpc.instance.Register<ZDOID, Vector3, int>("GetCommandmentLocation", Commandment.GetCommandmentLocation);
+      ZRoutedRpc.instance.Register<uint>("Christianity_Bell", Bell.RPC_RingBell);
     }
   }
 

@@ -1,6 +1,8 @@
 using UnityEngine;
 
 public class SEBlessed : StatusEffect {
+  public int type;
+
   public override void UpdateStatusEffect(float dt) {
     base.UpdateStatusEffect(dt);
     this.m_ttl = Christianity.Christianity.BlessingDurationConfig.Value;

@@ -28,6 +28,17 @@ public class Bell : MonoBehaviour, Hoverable, Interactable
 		componentInChildren.Play();
 	}
 
+	public static void RPC_RingBell(long sender, uint id)
+	{
+		foreach (Bell bell in FindObjectsOfType<Bell>())
+		{
+			if (bell.m_nview.IsValid() && bell.m_nview.GetZDO().m_uid.ID == id)
+			{
+				bell.RingBell();
+			}
+		}
+	}
+
 	public string GetHoverName()
 	{
 		return "$piece_bell";
