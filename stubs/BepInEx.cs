@@ -126,6 +126,7 @@ namespace BepInEx.Configuration
 	{
 		public string Section, Key;
 		public ConfigDescription Description;
+		public object DefaultValue;
 		public abstract object BoxedValue { get; set; }
 	}
 
@@ -180,7 +181,7 @@ namespace BepInEx.Configuration
 		public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
 		{
 			T value = m_read.TryGetValue(section + "\n" + key, out string s) ? (T)Convert.ChangeType(s, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
-			ConfigEntry<T> entry = new ConfigEntry<T>(this, value) { Section = section, Key = key, Description = configDescription };
+			ConfigEntry<T> entry = new ConfigEntry<T>(this, value) { Section = section, Key = key, Description = configDescription, DefaultValue = defaultValue };
 			m_entries.Add(entry);
 			Save();
 			return entry;
