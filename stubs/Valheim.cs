@@ -192,6 +192,7 @@ public class ZNet : MonoBehaviour
 public class ZNetView : MonoBehaviour
 {
 	public static long Everybody = 0;
+	public static ZDO m_initZDO;
 	private static uint s_nextID;
 	public bool m_persistent;
 	public ZDO m_zdo;
@@ -199,7 +200,8 @@ public class ZNetView : MonoBehaviour
 
 	private void Awake()
 	{
-		m_zdo = new ZDO { m_uid = new ZDOID(ZNet.UID, ++s_nextID) };
+		m_zdo = m_initZDO ?? new ZDO { m_uid = new ZDOID(ZNet.UID, ++s_nextID) };
+		m_initZDO = null;
 	}
 
 	public ZDO GetZDO() => m_zdo;

@@ -19,7 +19,7 @@ namespace Christianity.Tests
 		{
 			var prefabs = new[] { "Coins", "Hammer", "Torch", "KnifeButcher", "Lantern", "Ruby", "AmberPearl", "Wood", "Raspberry", "Honey" }
 				.Select(n => Prefab(n, typeof(ItemDrop), typeof(Rigidbody))).ToList();
-			prefabs[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_coins";
+			prefabs.ForEach(p => p.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + p.name.ToLower());
 			prefabs.AddRange(new[] { "Wolf", "Hatchling", "Boar", "Neck", "Greydwarf" }.Select(n => Prefab(n, typeof(ZNetView), typeof(Character), typeof(AnimalAI), typeof(Collider))));
 			prefabs.AddRange(new[] { "vfx_offering", "sfx_offering" }.Select(n => Prefab(n)));
 			prefabs.Add(Prefab("piece_workbench", typeof(CraftingStation)));
@@ -35,10 +35,18 @@ namespace Christianity.Tests
 			Time.Advance(100f);
 		}
 
+		private static GameObject holder;
+
+		// a prefab, as the game's are: active, never awake (it lies under an inactive holder)
 		public static GameObject Prefab(string name, params Type[] components)
 		{
+			if (holder == null)
+			{
+				holder = new GameObject("Prefabs");
+				holder.SetActive(false);
+			}
 			GameObject go = new GameObject(name);
-			go.SetActive(false);
+			go.transform.SetParent(holder.transform);
 			foreach (Type t in components)
 			{
 				go.AddComponent(t);
@@ -50,7 +58,7 @@ namespace Christianity.Tests
 		// a fresh world: what earlier tests placed is gone, the options are at their defaults
 		public static Player Reset()
 		{
-			foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name != "_GameMain" && t.name != "Christianity"))
+			foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name != "_GameMain" && t.name != "Christianity" && t.name != "Prefabs"))
 			{
 				UnityEngine.Object.Destroy(t.gameObject);
 			}
@@ -62,6 +70,7 @@ namespace Christianity.Tests
 			Time.Advance(100f);
 			GameObject go = Prefab("Player", typeof(ZNetView), typeof(Player), typeof(Skills), typeof(VisEquipment), typeof(Collider));
 			go.layer = LayerMask.NameToLayer("character");
+			go.transform.SetParent(null);
 			go.SetActive(true);
 			return go.GetComponent<Player>();
 		}

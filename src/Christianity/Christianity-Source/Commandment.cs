@@ -107,7 +107,6 @@ namespace Christianity
         {
           ZoneSystem.LocationInstance location = unfoundCommandments[0];
           zero = location.m_position;
-          ZRoutedRpc.instance.InvokeRoutedRPC(ZNetView.Everybody, creatureZDOID, "CommandmentReturn", location.m_position);
         }
       }
       ZRoutedRpc.instance.InvokeRoutedRPC(ZNetView.Everybody, creatureZDOID, "CommandmentReturn", zero);
