@@ -20,10 +20,15 @@ namespace Christianity.Tests
 			var prefabs = new[] { "Coins", "Hammer", "Torch", "KnifeButcher", "Lantern", "Ruby", "AmberPearl", "Wood", "Raspberry", "Honey" }
 				.Select(n => Prefab(n, typeof(ItemDrop), typeof(Rigidbody))).ToList();
 			prefabs.ForEach(p => p.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + p.name.ToLower());
-			prefabs.AddRange(new[] { "Wolf", "Hatchling", "Boar", "Neck", "Greydwarf" }.Select(n => Prefab(n, typeof(ZNetView), typeof(Character), typeof(AnimalAI), typeof(Collider))));
+			prefabs.AddRange(new[] { "Wolf", "Hatchling", "Greydwarf" }.Select(n => Prefab(n, typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Collider))));
+			prefabs.AddRange(new[] { "Boar", "Neck" }.Select(n => Prefab(n, typeof(ZNetView), typeof(Character), typeof(AnimalAI), typeof(Procreation), typeof(Collider))));
+			prefabs.Find(p => p.name == "Greydwarf").GetComponent<Character>().m_faction = Character.Faction.ForestMonsters;
 			prefabs.AddRange(new[] { "vfx_offering", "sfx_offering" }.Select(n => Prefab(n)));
-			prefabs.Add(Prefab("piece_workbench", typeof(CraftingStation)));
-			prefabs.Add(Prefab("forge", typeof(CraftingStation)));
+			foreach (string station in new[] { "piece_workbench", "forge" })
+			{
+				prefabs.Add(Prefab(station, typeof(CraftingStation)));
+				prefabs.Last().GetComponent<CraftingStation>().m_name = "$" + station;
+			}
 			GameObject smelter = Prefab("smelter", typeof(Smelter));
 			smelter.GetComponent<Smelter>().m_outputPoint = new GameObject("output").transform;
 			smelter.GetComponent<Smelter>().m_outputPoint.SetParent(smelter.transform);
