@@ -42,7 +42,6 @@ namespace BepInEx
 		private readonly string m_source;
 		public ManualLogSource(string source) { m_source = source; }
 		public void LogWarning(object data) => Console.WriteLine($"[Warning:{m_source}] {data}");
-		public void LogInfo(object data) => Console.WriteLine($"[Info:{m_source}] {data}");
 	}
 
 	public abstract class BaseUnityPlugin : MonoBehaviour
@@ -118,8 +117,7 @@ namespace BepInEx.Configuration
 	public class ConfigDescription
 	{
 		public string Description { get; }
-		public object[] Tags { get; }
-		public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description; Tags = tags; }
+		public ConfigDescription(string description, object acceptableValues = null, params object[] tags) { Description = description; }
 	}
 
 	public abstract class ConfigEntryBase
