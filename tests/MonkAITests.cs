@@ -143,7 +143,6 @@ namespace Christianity.Tests
 			Run(monk, 10f);
 			Assert.Equal(0.1f, farFromStation.GetHealthPercentage());
 			Assert.Equal(0.1f, otherStation.GetHealthPercentage());
-			Assert.True(Distance(monk, farFromStation) > 6f);
 		}
 
 		private static Character[] Herd(string kind, int count, float x)

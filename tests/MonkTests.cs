@@ -29,7 +29,8 @@ namespace Christianity.Tests
 			Assert.True(monk.IsTamed());
 			Assert.Equal("pray", monk.GetComponent<Animator>().m_lastTrigger);
 			Assert.True(monk.GetComponent<MonkAI>().m_nomove);
-			Assert.Equal("blessing.mp3", World.All<AudioSource>().Single().clip.name);
+			AudioSource sound = World.All<AudioSource>().Single();
+			Assert.Equal(("blessing.mp3", player.transform.position), (sound.clip.name, sound.transform.position));
 			Assert.Contains("You are blessed: your skills are safe", output);
 			Assert.Contains("[Talker Shout]", output);
 			Assert.NotNull(player.m_seman.GetStatusEffect("BlessedStatusEffect".GetStableHashCode()));
@@ -93,6 +94,10 @@ namespace Christianity.Tests
 		{
 			PlaceCommandments(9, 400f);
 			Assert.Contains("The ten commandments are not all in this world", BlessAtChapel(player));
+			World.Reset();
+			PlaceCommandments(10, 4000f);
+			string far = BlessAtChapel(Player.m_localPlayer);
+			Assert.Contains(Localization.instance.m_words.Where(w => w.Key.StartsWith("commandment_hintfar_")), w => far.Contains(w.Value));
 			World.Reset();
 			PlaceCommandments(10, 400f);
 			Player.m_localPlayer.m_customData[Commandment.COMMANDMENTS_KEY] = "1023";
