@@ -246,10 +246,14 @@ namespace Jotunn.Managers
 		public void AddPrefab(GameObject prefab)
 		{
 			m_prefabs[prefab.name] = prefab;
-			ZNetScene.instance?.m_prefabs.Add(prefab);
+			if (ZNetScene.instance == null || ZNetScene.instance.m_prefabs.Contains(prefab))
+			{
+				return;
+			}
+			ZNetScene.instance.m_prefabs.Add(prefab);
 			if (prefab.GetComponent<ItemDrop>() != null)
 			{
-				ObjectDB.instance?.Add(prefab);
+				ObjectDB.instance.Add(prefab);
 			}
 		}
 
