@@ -671,7 +671,6 @@ public class BaseAI : MonoBehaviour
 	public float m_updateTargetTimer;
 	public float m_viewRange = 30f;
 	public bool m_alerted;
-	public bool m_moving;
 	public Vector3 m_patrolPoint;
 	public bool m_patrol;
 
@@ -699,11 +698,11 @@ public class BaseAI : MonoBehaviour
 		LookAt(point);
 		float step = Math.Min((run ? m_character.m_runSpeed : m_character.m_walkSpeed) * dt, delta.magnitude);
 		transform.position = transform.position + delta.normalized * step;
-		m_moving = true;
 		return delta.magnitude - step <= dist;
 	}
 
-	public void StopMoving() => m_moving = false;
+	// movement is a step per MoveTo call, so there is nothing left to stop
+	public void StopMoving() { }
 	public void LookAt(Vector3 point) => m_character.SetLookDir(point - transform.position);
 	public void SetAlerted(bool alert) => m_alerted = alert;
 	public bool IsAlerted() => m_alerted;
