@@ -47,7 +47,8 @@ public class BidSpawner : CreatureSpawner
             if (__instance.GetType() == typeof(BidSpawner))
             {
                 BidSpawner instance = (BidSpawner)__instance;
-                if (instance.Spawn() != null)
+                __result = instance.Spawn();
+                if (__result != null)
                 {
                     if (instance.m_destroy_after_spawn == true)
                         UnityEngine.Object.Destroy(instance);

@@ -475,11 +475,12 @@ namespace UnityEngine
 		}
 	}
 
-	public class WWW
+	public class WWW : IDisposable
 	{
 		private readonly string m_path;
 		public WWW(string url) { m_path = new Uri(url).LocalPath; }
 		public AudioClip GetAudioClip(bool threeD, bool stream) => File.Exists(m_path) ? new AudioClip { name = Path.GetFileName(m_path) } : throw new FileNotFoundException(m_path);
+		public void Dispose() { }
 	}
 
 	public class AssetBundle : Object

@@ -64,6 +64,7 @@ namespace Christianity.Tests
 			Assert.InRange(monk.transform.position.x, 4f, 5f);
 			player.UpdateTeleport(1.5f);
 			Assert.InRange(Vector3.Distance(monk.transform.position, new Vector3(500f, 0f, 500f)), 0.5f, 2.5f);
+			Assert.Equal(0.5f, monk.transform.position.y, 3);
 		}
 
 		[Fact]

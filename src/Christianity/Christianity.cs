@@ -151,6 +151,7 @@ namespace Christianity
                     {
                         print("Failed to load clip " + clipUri + ": " + exception.Message);
                     }
+                    URL.Dispose();
                 }
                 else
                 {

@@ -438,7 +438,7 @@ namespace Christianity
           foreach (Character character in InTeleport)
           {
             Vector2 v = new Vector2(1, 0) + Random.insideUnitCircle;
-            Vector3 circlepos = new Vector3(v.x, v.y, 0.5f);
+            Vector3 circlepos = new Vector3(v.x, 0.5f, v.y);
             Vector3 forward = ___m_teleportTargetRot * Vector3.forward;
             character.transform.position = ___m_teleportTargetPos + circlepos;
             character.transform.rotation = ___m_teleportTargetRot;

@@ -115,7 +115,7 @@ public class Monk : Character, Interactable, TextReceiver
 		if (monk.IsAlerted())
 			return false;
 
-		if (m_visequip.m_rightItem != null)
+		if (!Utility.IsNullOrWhiteSpace(m_visequip.m_rightItem))
 		{
 			GameObject itemPrefab = ObjectDB.instance.GetItemPrefab(m_visequip.m_rightItem);
 			if (itemPrefab)
