@@ -82,15 +82,15 @@ namespace Christianity
     {
       List<ZoneSystem.LocationInstance> list = new List<ZoneSystem.LocationInstance>();
 
-      foreach (ZoneSystem.LocationInstance value in ZoneSystem.instance.GetLocationList())
+      foreach (ZoneSystem.LocationInstance instance in ZoneSystem.instance.GetLocationList())
       {
-        if (value.m_location.m_location.name.StartsWith("locCommandment"))
+        if (instance.m_location.m_location.name.StartsWith("locCommandment"))
         {
-          list.Add(value);
+          list.Add(instance);
         }
       }
 
-      Vector3 zero = Vector3.zero;
+      Vector3 commandmentPosition = Vector3.zero;
 
       if (list.Count >= 10)
       {
@@ -105,11 +105,10 @@ namespace Christianity
         unfoundCommandments.Sort((ZoneSystem.LocationInstance x, ZoneSystem.LocationInstance y) => { return Vector3.Distance(position, x.m_position).CompareTo(Vector3.Distance(position, y.m_position)); });
         if (unfoundCommandments.Count >= 1)
         {
-          ZoneSystem.LocationInstance location = unfoundCommandments[0];
-          zero = location.m_position;
+          commandmentPosition = unfoundCommandments[0].m_position;
         }
       }
-      ZRoutedRpc.instance.InvokeRoutedRPC(ZNetView.Everybody, creatureZDOID, "CommandmentReturn", zero);
+      ZRoutedRpc.instance.InvokeRoutedRPC(ZNetView.Everybody, creatureZDOID, "CommandmentReturn", commandmentPosition);
     }
 
     public string GetHoverName()
@@ -140,7 +139,6 @@ namespace Christianity
       {
         progress = int.Parse(value);
       }
-      GameObject obj = gameObject;
       if (m_location)
       {
         Commandments commandment = (Commandments)(1 << m_number - 1);
@@ -148,9 +146,9 @@ namespace Christianity
         {
           progress |= (int)commandment;
           player.m_customData[COMMANDMENTS_KEY] = progress.ToString();
-          obj.SetActive(false);
+          gameObject.SetActive(false);
           GameObject.Instantiate(ObjectDB.instance.GetItemPrefab("item_commandment" + m_number.ToString()), transform.position, transform.rotation);
-          var jesus_vfx_position = obj.transform.parent.Find("standingcross").transform.Find("Visual").transform.Find("jesus").position;
+          var jesus_vfx_position = gameObject.transform.parent.Find("standingcross").transform.Find("Visual").transform.Find("jesus").position;
           var vfx_offering = Jotunn.Managers.PrefabManager.Instance.GetPrefab("vfx_offering");
           var sfx_offering = Jotunn.Managers.PrefabManager.Instance.GetPrefab("sfx_offering");
           ZNetScene.instance.SpawnObject(jesus_vfx_position, transform.rotation, vfx_offering);
@@ -161,8 +159,8 @@ namespace Christianity
           blessingEffect.m_stopMessage = "$blessing_end_hudmsg_1";
           Player.m_localPlayer.m_seman.AddStatusEffect(blessingEffect, true);
         }
-        var jesus = obj.transform.parent.Find("standingcross").transform.Find("Visual").transform.Find("jesus");
-        var jesuslight = obj.transform.parent.Find("standingcross").transform.Find("Visual").transform.Find("jesuslight");
+        var jesus = gameObject.transform.parent.Find("standingcross").transform.Find("Visual").transform.Find("jesus");
+        var jesuslight = gameObject.transform.parent.Find("standingcross").transform.Find("Visual").transform.Find("jesuslight");
         jesus.gameObject.SetActive(true);
         jesuslight.gameObject.SetActive(true);
 
@@ -205,7 +203,7 @@ namespace Christianity
   }
 
   [HarmonyPatch(typeof(Skills), "OnDeath")]
-  internal class Skills_OnDeath_patch
+  internal class Skills_OnDeath_Patch
   {
     private static bool Prefix(ref Character ___m_player)
     {
@@ -258,7 +256,6 @@ namespace Christianity
       var attach_stand = Helper.RecursiveFindChild(item.transform, "attach_stand");
       if (attach_stand != null)
       {
-        Transform dfault = attach_stand;
         Piece component = __instance.transform.gameObject.GetComponent<Piece>();
         bool isVertical = component.m_description.Contains("vertical");
         bool isHorizontal = component.m_description.Contains("horizontal");
@@ -281,7 +278,7 @@ namespace Christianity
             return;
           }
         }
-        __result = dfault.gameObject;
+        __result = attach_stand.gameObject;
       }
     }
   }
@@ -298,20 +295,20 @@ namespace Christianity
 
         if (locationInstance.m_location.m_location.name.StartsWith("locCommandments"))
         {
-          ZoneSystem.ClearArea item = new ZoneSystem.ClearArea(locationInstance.m_position, 15f);
-          clearAreas.Add(item);
+          ZoneSystem.ClearArea clearArea = new ZoneSystem.ClearArea(locationInstance.m_position, 15f);
+          clearAreas.Add(clearArea);
           return;
         }
         if (locationInstance.m_location.m_location.name.StartsWith("locChurchMist"))
         {
-          ZoneSystem.ClearArea item = new ZoneSystem.ClearArea(locationInstance.m_position, 20f);
-          clearAreas.Add(item);
+          ZoneSystem.ClearArea clearArea = new ZoneSystem.ClearArea(locationInstance.m_position, 20f);
+          clearAreas.Add(clearArea);
           return;
         }
         if (locationInstance.m_location.m_location.name.StartsWith("locChurchMountain"))
         {
-          ZoneSystem.ClearArea item = new ZoneSystem.ClearArea(locationInstance.m_position, 17f);
-          clearAreas.Add(item);
+          ZoneSystem.ClearArea clearArea = new ZoneSystem.ClearArea(locationInstance.m_position, 17f);
+          clearAreas.Add(clearArea);
           return;
         }
       }
@@ -319,7 +316,7 @@ namespace Christianity
   }
 
   [HarmonyPatch(typeof(Game), "Start")]
-  public static class Game_Start_Patche
+  public static class Game_Start_Patch
   {
     private static void Prefix()
     {
@@ -337,18 +334,18 @@ namespace Christianity
       {
         return true;
       }
-      BaseAI baseAI = a.GetComponentInParent<BaseAI>();
-      BaseAI baseAI2 = b.GetComponentInParent<BaseAI>();
+      BaseAI aiA = a.GetComponentInParent<BaseAI>();
+      BaseAI aiB = b.GetComponentInParent<BaseAI>();
 
-      if (baseAI is MonkAI && baseAI2 is MonkAI)
+      if (aiA is MonkAI && aiB is MonkAI)
       {
         __result = false;
         return false;
       }
 
-      if (baseAI2 is MonkAI)
+      if (aiB is MonkAI)
       {
-        if (baseAI2.m_character.IsTamed())
+        if (aiB.m_character.IsTamed())
         {
           return true;
         }
@@ -364,9 +361,9 @@ namespace Christianity
         return false;
       }
 
-      if (baseAI is MonkAI)
+      if (aiA is MonkAI)
       {
-        if (baseAI.m_character.IsTamed())
+        if (aiA.m_character.IsTamed())
         {
           return true;
         }
@@ -377,7 +374,7 @@ namespace Christianity
           return false;
         }
 
-        if (baseAI2 is AnimalAI)
+        if (aiB is AnimalAI)
         {
           __result = false;
           return false;
@@ -420,7 +417,7 @@ namespace Christianity
       Character.GetCharactersInRange(Player.m_localPlayer.transform.position, 100f, characters);
       foreach (Character character in characters)
       {
-        if (character is Monk && ((Monk)character).GetComponent<MonkAI>().m_shepherd == Player.m_localPlayer)
+        if (character is Monk && character.GetComponent<MonkAI>().m_shepherd == Player.m_localPlayer)
         {
           InTeleport.Add(character);
         }
