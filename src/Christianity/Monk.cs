@@ -94,8 +94,8 @@ namespace Christianity
             {
                 return;
             }
-            m_nview.GetZDO().Set(global::ZDOVars.s_tamedName, name);
-            m_nview.GetZDO().Set(global::ZDOVars.s_tamedNameAuthor, authorId);
+            m_nview.GetZDO().Set(ZDOVars.s_tamedName, name);
+            m_nview.GetZDO().Set(ZDOVars.s_tamedNameAuthor, authorId);
         }
 
         public override void OnDamaged(HitData hit)
@@ -121,13 +121,13 @@ namespace Christianity
 
         public override string GetHoverText()
         {
-            if (((MonkAI)m_baseAI).IsAlerted())
+            if (m_baseAI.IsAlerted())
             {
                 return "";
             }
 
-            Character m_character= GetComponentInParent<Character>();
-            if (!Christianity.AllowRepairConfig.Value || !m_character.IsTamed())
+            Character character = GetComponentInParent<Character>();
+            if (!Christianity.AllowRepairConfig.Value || !character.IsTamed())
             {
                 return Localization.instance.Localize($"$creature_monk\n[<color=yellow><b>$KEY_Use</b></color>] $monk_interact1 {getBlessingCost(Christianity.BlessingCostsConfig.Value)} $monk_interact2");
             }
@@ -188,20 +188,20 @@ namespace Christianity
             {
 
                 GameObject prefab = ObjectDB.instance.GetItemPrefab(m_visequip.m_rightItem);
-                if ((bool)prefab)
+                if (prefab)
                 {
                     Vector3 position = Vector3.zero;
                     Quaternion rotation = Quaternion.identity;
-                    Transform transform = prefab.transform.Find("attach");
-                    if ((bool)prefab.transform.Find("attachobj") && (bool)transform)
+                    Transform attach = prefab.transform.Find("attach");
+                    if (prefab.transform.Find("attachobj") && attach)
                     {
-                        rotation = transform.transform.localRotation;
-                        position = transform.transform.localPosition;
+                        rotation = attach.localRotation;
+                        position = attach.localPosition;
                     }
 
-                    GameObject gameObject = UnityEngine.Object.Instantiate(prefab, base.transform.position + position, base.transform.rotation * rotation);
-                    gameObject.GetComponent<ItemDrop>().LoadFromExternalZDO(m_nview.GetZDO());
-                    gameObject.GetComponent<Rigidbody>().velocity = Vector3.up * 4f;
+                    GameObject drop = UnityEngine.Object.Instantiate(prefab, transform.position + position, transform.rotation * rotation);
+                    drop.GetComponent<ItemDrop>().LoadFromExternalZDO(m_nview.GetZDO());
+                    drop.GetComponent<Rigidbody>().velocity = Vector3.up * 4f;
                     m_nview.GetZDO().Set("item", "");
                 }
                
@@ -217,15 +217,15 @@ namespace Christianity
             {
                 lastpray = Time.realtimeSinceStartup;               
                 
-                int num = 0;
-                foreach (ItemDrop.ItemData item3 in Player.m_localPlayer.GetInventory().m_inventory)
+                int coins = 0;
+                foreach (ItemDrop.ItemData inventoryItem in Player.m_localPlayer.GetInventory().m_inventory)
                 {
-                    if (item3.m_shared.m_name == "$item_coins")
+                    if (inventoryItem.m_shared.m_name == "$item_coins")
                     {
-                        num = num + item3.m_stack;
+                        coins = coins + inventoryItem.m_stack;
                     }
                 }
-                if (num < getBlessingCost(Christianity.BlessingCostsConfig.Value))
+                if (coins < getBlessingCost(Christianity.BlessingCostsConfig.Value))
                 {
                     MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Localization.instance.Localize("$blessing_failed"));
                     return true;
@@ -334,7 +334,7 @@ namespace Christianity
             {
                 m_nview.ClaimOwnership();
             }
-            if (((MonkAI)m_baseAI).IsAlerted())
+            if (m_baseAI.IsAlerted())
             {
                 return false;
             }
@@ -363,7 +363,7 @@ namespace Christianity
                             {
                                 lastpray = Time.realtimeSinceStartup;
 
-                                int num = 0;
+                                int amount = 0;
                                 String name = "";
                                 int blesstype = int.Parse(values[2]);
                                 if (blesstype < 0 || blesstype > 1)
@@ -373,15 +373,15 @@ namespace Christianity
                                 }
                                
 
-                                foreach (ItemDrop.ItemData item3 in Player.m_localPlayer.GetInventory().m_inventory)
+                                foreach (ItemDrop.ItemData inventoryItem in Player.m_localPlayer.GetInventory().m_inventory)
                                 {
-                                    if (item3.m_dropPrefab.name.Equals(values[0]))
+                                    if (inventoryItem.m_dropPrefab.name.Equals(values[0]))
                                     {
-                                        name = item3.m_shared.m_name;
-                                        num = num + item3.m_stack;
+                                        name = inventoryItem.m_shared.m_name;
+                                        amount = amount + inventoryItem.m_stack;
                                     }
                                 }
-                                if (num < getBlessingCost(int.Parse(values[1])))
+                                if (amount < getBlessingCost(int.Parse(values[1])))
                                 {
                                     MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, Localization.instance.Localize("$blessing_failed_additional"));
                                     return true;
@@ -430,7 +430,7 @@ namespace Christianity
             {
                 return "";
             }
-            return m_nview.GetZDO().GetString(global::ZDOVars.s_tamedName, "");
+            return m_nview.GetZDO().GetString(ZDOVars.s_tamedName, "");
         }
 
         public void SetText(string text)
@@ -439,7 +439,7 @@ namespace Christianity
             {
                 return;
             }
-            m_nview.InvokeRPC("SetName", new object[2] { text, global::PrivilegeManager.GetNetworkUserId() });
+            m_nview.InvokeRPC("SetName", text, PrivilegeManager.GetNetworkUserId());
         }
     }
 }
