@@ -122,11 +122,11 @@ public class Monk : Character, Interactable, TextReceiver
 			{
 				Vector3 pos = Vector3.zero;
 				Quaternion rot = Quaternion.identity;
-				Transform t = itemPrefab.transform.Find("attach");
-				if (itemPrefab.transform.Find("attachobj") && t)
+				Transform attach = itemPrefab.transform.Find("attach");
+				if (itemPrefab.transform.Find("attachobj") && attach)
 				{
-					rot = t.transform.localRotation;
-					pos = t.transform.localPosition;
+					rot = attach.localRotation;
+					pos = attach.localPosition;
 				}
 
 				var itemDrop = UnityEngine.Object.Instantiate(itemPrefab,
@@ -146,14 +146,14 @@ public class Monk : Character, Interactable, TextReceiver
 		if (Time.realtimeSinceStartup - lastpray > 5)
 		{
 			lastpray = Time.realtimeSinceStartup;
-			int coinz = 0;
-			foreach (ItemDrop.ItemData t in Player.m_localPlayer.GetInventory().m_inventory)
+			int coins = 0;
+			foreach (ItemDrop.ItemData inventoryItem in Player.m_localPlayer.GetInventory().m_inventory)
 			{
-				if (t.m_shared.m_name == "$item_coins")
-					coinz += t.m_stack;
+				if (inventoryItem.m_shared.m_name == "$item_coins")
+					coins += inventoryItem.m_stack;
 			}
 
-			if (coinz < Christianity.Christianity.BlessingCostsConfig.Value)
+			if (coins < Christianity.Christianity.BlessingCostsConfig.Value)
 			{
 				MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
 					Localization.instance.Localize("$blessing_failed"));
@@ -240,19 +240,19 @@ public class Monk : Character, Interactable, TextReceiver
 					{
 						lastpray = Time.realtimeSinceStartup;
 						int amount = 0;
-						string shareName = "";
+						string sharedName = "";
 						int type = int.Parse(data[2]);
 						if (type < 0 || type > 1)
 						{
 							print("invalid blessing type [0,1]");
 							return false;
 						}
-						foreach (ItemDrop.ItemData itf in Player.m_localPlayer.GetInventory().m_inventory)
+						foreach (ItemDrop.ItemData inventoryItem in Player.m_localPlayer.GetInventory().m_inventory)
 						{
-							if (itf.m_dropPrefab.name.Equals(data[0]))
+							if (inventoryItem.m_dropPrefab.name.Equals(data[0]))
 							{
-								shareName = itf.m_shared.m_name;
-								amount += itf.m_stack;
+								sharedName = inventoryItem.m_shared.m_name;
+								amount += inventoryItem.m_stack;
 							}
 						}
 
@@ -263,7 +263,7 @@ public class Monk : Character, Interactable, TextReceiver
 							return true;
 						}
 
-						Player.m_localPlayer.GetInventory().RemoveItem(shareName, int.Parse(data[1]));
+						Player.m_localPlayer.GetInventory().RemoveItem(sharedName, int.Parse(data[1]));
 						DoBlessing(user, type);
 						return true;
 					}
