@@ -9,7 +9,7 @@ public class Bell : MonoBehaviour, Hoverable, Interactable
 	private void Awake()
 	{
 		m_nview = GetComponent<ZNetView>();
-		if (!(m_nview == null))
+		if (m_nview != null)
 		{
 			m_nview.GetZDO();
 		}
@@ -22,10 +22,10 @@ public class Bell : MonoBehaviour, Hoverable, Interactable
 			return;
 		}
 		GetComponent<Animator>().SetTrigger("ring");
-		AudioSource componentInChildren = GetComponentInChildren<AudioSource>();
-		componentInChildren.minDistance = Christianity.Christianity.BellMinRadiusConfig.Value;
-		componentInChildren.maxDistance = Christianity.Christianity.BellMaxRadiusConfig.Value;
-		componentInChildren.Play();
+		AudioSource audioSource = GetComponentInChildren<AudioSource>();
+		audioSource.minDistance = Christianity.Christianity.BellMinRadiusConfig.Value;
+		audioSource.maxDistance = Christianity.Christianity.BellMaxRadiusConfig.Value;
+		audioSource.Play();
 	}
 
 	public static void RPC_RingBell(long sender, uint id)

@@ -11,31 +11,31 @@ public class BidSpawner : CreatureSpawner
     {
         Vector3 position = base.transform.position;
         Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
-        GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.m_creaturePrefab, position, rotation);
-        ZNetView component = gameObject.GetComponent<ZNetView>();
+        GameObject creature = UnityEngine.Object.Instantiate<GameObject>(this.m_creaturePrefab, position, rotation);
+        ZNetView nview = creature.GetComponent<ZNetView>();
         if (this.m_wakeUpAnimation)
         {
-            ZSyncAnimation component2 = gameObject.GetComponent<ZSyncAnimation>();
-            if (component2 != null)
+            ZSyncAnimation zanim = creature.GetComponent<ZSyncAnimation>();
+            if (zanim != null)
             {
-                component2.SetBool("wakeup", true);
+                zanim.SetBool("wakeup", true);
             }
         }
-        BaseAI component3 = gameObject.GetComponent<BaseAI>();
-        if (component3 != null && this.m_setPatrolSpawnPoint)
+        BaseAI baseAI = creature.GetComponent<BaseAI>();
+        if (baseAI != null && this.m_setPatrolSpawnPoint)
         {
-            component3.SetPatrolPoint();
+            baseAI.SetPatrolPoint();
         }
-        Character component4 = gameObject.GetComponent<Character>();
-        if (component4)
+        Character character = creature.GetComponent<Character>();
+        if (character)
         {
             int level = UnityEngine.Random.Range(this.m_minLevel, this.m_maxLevel + 1);
-            component4.SetLevel(level);
+            character.SetLevel(level);
         }
-        this.m_nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Spawned, component.GetZDO().m_uid);
+        this.m_nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Spawned, nview.GetZDO().m_uid);
         this.m_nview.GetZDO().Set(ZDOVars.s_aliveTime, ZNet.instance.GetTime().Ticks);
-        base.SpawnEffect(gameObject);
-        return component;
+        base.SpawnEffect(creature);
+        return nview;
     } 
 
     [HarmonyPatch(typeof(CreatureSpawner))]

@@ -219,9 +219,9 @@ public class MonkAI : AnimalAI {
           tamelist.AddRange(animal.Value);
         }
         tamelist = tamelist.OrderBy(r => (r.transform.position - this.transform.position).sqrMagnitude).ToList();
-        foreach (Character animajl in tamelist) {
-          if (!m_not_reachable_pickable.Contains(animajl)) {
-            m_slaughterTarget = animajl;
+        foreach (Character candidate in tamelist) {
+          if (!m_not_reachable_pickable.Contains(candidate)) {
+            m_slaughterTarget = candidate;
             break;
           }
         }
@@ -276,8 +276,7 @@ public class MonkAI : AnimalAI {
     if (Utility.IsNullOrWhiteSpace(Christianity.Christianity.AdditionalSlaughterConfig.Value)) {
       return count > Christianity.Christianity.SlaughterMinNumberConfig.Value;
     }
-    string tmp = Christianity.Christianity.AdditionalSlaughterConfig.Value.Trim();
-    string[] cfgs = tmp.Split(';');
+    string[] cfgs = Christianity.Christianity.AdditionalSlaughterConfig.Value.Trim().Split(';');
     foreach (string cfg in cfgs) {
       if (Utility.IsNullOrWhiteSpace(cfg)) {
         continue;
@@ -438,11 +437,11 @@ public class MonkAI : AnimalAI {
 
   private Vector3 findRandomTarget(HashSet<string> prefabnames, float radius) {
     int piecelayermask = LayerMask.GetMask("piece");
-    Collider[] neariethings = Physics.OverlapSphere(this.transform.position, radius, piecelayermask);
+    Collider[] nearbyColliders = Physics.OverlapSphere(this.transform.position, radius, piecelayermask);
 
-    if (neariethings.Length != 0) {
+    if (nearbyColliders.Length != 0) {
       List<Piece> pieces = new List<Piece>();
-      foreach (Collider nearitem in neariethings) {
+      foreach (Collider nearitem in nearbyColliders) {
         Piece nearpiece = nearitem.gameObject.GetComponentInParent<Piece>();
         if (nearpiece != null) {
           foreach (String prefab in prefabnames) {
@@ -465,7 +464,7 @@ public class MonkAI : AnimalAI {
   }
 
   private int getTamedCreaturesCount(float radius, string kind) {
-    int ammount = 0;
+    int amount = 0;
     int creaturelayermask = LayerMask.GetMask("character");
     foreach (Collider collider in Physics.OverlapSphere(this.transform.position, radius, creaturelayermask)) {
       Character tameablecreature = collider.gameObject.GetComponentInParent<Character>();
@@ -478,13 +477,13 @@ public class MonkAI : AnimalAI {
       if (!tameablecreature.name.Equals(kind)) {
         continue;
       }
-      ammount += 1;
+      amount += 1;
     }
-    return ammount;
+    return amount;
   }
 
   private Dictionary<string, List<Character>> getTamedCreatures(float radius) {
-    Dictionary<string, List<Character>> ammount = new Dictionary<string, List<Character>>();
+    Dictionary<string, List<Character>> creatures = new Dictionary<string, List<Character>>();
     int creaturelayermask = LayerMask.GetMask("character");
     foreach (Collider collider in Physics.OverlapSphere(this.transform.position, radius, creaturelayermask)) {
       Character tameablecreature = collider.gameObject.GetComponentInParent<Character>();
@@ -494,13 +493,13 @@ public class MonkAI : AnimalAI {
       if (collider.gameObject.GetComponentInParent<Procreation>() == null) {
         continue;
       }
-      if (!ammount.ContainsKey(tameablecreature.name)) {
-        ammount[tameablecreature.name] = new List<Character>();
+      if (!creatures.ContainsKey(tameablecreature.name)) {
+        creatures[tameablecreature.name] = new List<Character>();
       }
 
-      ammount[tameablecreature.name].Add(tameablecreature);
+      creatures[tameablecreature.name].Add(tameablecreature);
     }
-    return ammount;
+    return creatures;
   }
 
   private Dictionary<string, int> getNearbyTamedHungryCreatureConsumeables(float radius) {
@@ -570,19 +569,19 @@ public class MonkAI : AnimalAI {
       return;
     }
     int piecelayermask = LayerMask.GetMask("piece");
-    Collider[] neariethings = Physics.OverlapSphere(this.transform.position, radius, piecelayermask);
-    this.m_repairs = neariethings.ToList();
+    Collider[] nearbyColliders = Physics.OverlapSphere(this.transform.position, radius, piecelayermask);
+    this.m_repairs = nearbyColliders.ToList();
     this.m_repairs = this.m_repairs.OrderByDescending(r => (r.transform.position - this.transform.position).sqrMagnitude).ToList();
     m_lastRepairSearch = Time.realtimeSinceStartup;
   }
 
   private GameObject findNearbyBell(float radius) {
     int piecelayermask = LayerMask.GetMask("piece");
-    Collider[] neariethings = Physics.OverlapSphere(this.transform.position, radius, piecelayermask);
+    Collider[] nearbyColliders = Physics.OverlapSphere(this.transform.position, radius, piecelayermask);
 
-    if (neariethings.Length != 0) {
+    if (nearbyColliders.Length != 0) {
       GameObject nearestPiece = null;
-      foreach (Collider near in neariethings) {
+      foreach (Collider near in nearbyColliders) {
         if (near.gameObject.GetComponentInParent<Bell>() == null) {
           continue;
         }
