@@ -122,7 +122,7 @@ namespace Christianity
 
         IEnumerator Co_LoadAudio(string filePath, String[] audioFiles)
         {
-            WWW URL = null;
+            WWW www = null;
             for (int i = 0; i < audioFiles.Length; i++)
             {
                 string clipUri = new Uri(audioFiles[i]).AbsoluteUri;
@@ -130,20 +130,20 @@ namespace Christianity
 
                 try
                 {
-                    URL = new WWW(clipUri);
+                    www = new WWW(clipUri);
                 }
                 catch (Exception exception)
                 {
                     print("Can't find audio resource: " + exception.Message);
                 }
 
-                yield return URL;
+                yield return www;
 
-                if (URL != null)
+                if (www != null)
                 {
                     try
                     {
-                        AudioClip clip = URL.GetAudioClip(false, false);
+                        AudioClip clip = www.GetAudioClip(false, false);
                         Christianity.audioClips.Add(clipName.ToLower(), clip);
                         clip = null;
                     }
@@ -151,7 +151,7 @@ namespace Christianity
                     {
                         print("Failed to load clip " + clipUri + ": " + exception.Message);
                     }
-                    URL.Dispose();
+                    www.Dispose();
                 }
                 else
                 {
@@ -222,7 +222,7 @@ namespace Christianity
                 {
                     Jotunn.Logger.LogMessage("Config sync event received");
                     GameObject standingCross = PrefabManager.Instance.GetPrefab("standingcross");
-                    if (standingCross != null && standingCross != null)
+                    if (standingCross != null)
                     {
                         if (JesusConfig.Value || ForceJesusConfig.Value)
                         {
@@ -387,7 +387,7 @@ namespace Christianity
                 chapelTerrainModifierForestLevel.m_level = true;
                 chapelTerrainModifierForestLevel.m_levelRadius = 7f;
                 chapelTerrainModifierForestLevel.m_levelOffset = 0f;
-                Locations.BuildLocation(Locations.LOCATION_MEADOWS_FOREST, chapelPrefabForest.transform, 0f, 0f, 0f);
+                Locations.BuildLocation(Locations.LOCATION_FOREST_CHAPEL, chapelPrefabForest.transform, 0f, 0f, 0f);
                 config = new LocationConfig();
                 config.Biome = Heightmap.Biome.BlackForest;
                 config.Quantity = LocationChapelForestAmountConfig.Value;
@@ -637,8 +637,8 @@ namespace Christianity
                 Category = CategoryName
             }));
 
-            GameObject depot = christianityAssetBundle.LoadAsset<GameObject>("altar_piece_ghent");
-            PieceManager.Instance.AddPiece(new CustomPiece(depot, true, new PieceConfig
+            GameObject altarPiece = christianityAssetBundle.LoadAsset<GameObject>("altar_piece_ghent");
+            PieceManager.Instance.AddPiece(new CustomPiece(altarPiece, true, new PieceConfig
             {
                 PieceTable = "Hammer",
                 Requirements = new[]

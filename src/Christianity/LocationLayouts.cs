@@ -12,7 +12,7 @@ namespace Christianity
             "spawner_Boar;_;8;0;6;0;0;0;1\n" +
             "spawner_Neck;_;-8;0;6;0;0;0;1";
 
-        public const string LOCATION_MEADOWS_FOREST =
+        public const string LOCATION_FOREST_CHAPEL =
             "# black forest chapel\n" +
             "chaltar;_;0;0;3;0;0;0;1\n" +
             "standingcross;_;0;0;5;0;0;0;1\n" +

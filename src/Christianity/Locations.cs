@@ -71,9 +71,9 @@ namespace Christianity
                         continue;
                     }
 
-                    GameObject tmp = GameObject.Instantiate(prefab, parent);
-                    tmp.transform.localPosition = new Vector3(x, y, z);
-                    tmp.transform.localRotation = new Quaternion(rx, ry, rz, rw);
+                    GameObject instance = GameObject.Instantiate(prefab, parent);
+                    instance.transform.localPosition = new Vector3(x, y, z);
+                    instance.transform.localRotation = new Quaternion(rx, ry, rz, rw);
                 }
             }
         }
