@@ -10,7 +10,7 @@ public class MonkAI : AnimalAI {
   private List<Collider> m_repairs = new List<Collider>();
   private List<MonoBehaviour> m_not_reachable_pickable = new List<MonoBehaviour>();
   private List<WearNTear> m_not_reachable_wnt = new List<WearNTear>();
-  private float m_clear_not_reachable_timer = 300;
+  private float m_clear_not_reachable_timer = m_reset_not_reachable_timer;
   private HashSet<string> m_monk_default_targets = new HashSet<string> { "marterl", "standingcross", "Jesus", "piece_commandment" };
   private GameObject m_bell;
   private Piece m_marterl;
